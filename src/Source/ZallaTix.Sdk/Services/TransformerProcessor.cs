@@ -1,0 +1,32 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Resto.Front.Api;
+using ZallaTix.Sdk.Interfaces;
+
+namespace ZallaTix.Sdk.Services;
+
+public class TransformerProcessor
+{
+    private readonly IEnumerable<IStringTransformer> _transformers;
+
+    public TransformerProcessor(IEnumerable<IStringTransformer> transformers)
+    {
+        _transformers = transformers;
+    }
+
+    public string Process(string input)
+    {
+        try
+        {
+            var transformer = _transformers.FirstOrDefault(t => t.CanProcess(input))
+                              ?? throw new InvalidOperationException("Unknown QR payload");
+            return transformer.Revert(transformer.Convert(input));
+        }
+        catch (Exception ex)
+        {
+            PluginContext.Log.Error(ex.Message, ex);
+            return string.Empty;
+        }
+    }
+}

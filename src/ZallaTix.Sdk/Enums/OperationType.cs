@@ -1,0 +1,8 @@
+namespace ZallaTix.Sdk.Enums
+{
+    public enum OperationType
+    {
+        AUTHORIZE,
+        REFUND,
+    }
+}

@@ -1,0 +1,14 @@
+namespace ZallaTix.Sdk.Enums
+{
+    public enum PaymentStatus
+    {
+        AUTHORIZED,
+        CONFIRMED,
+        CAPTURED,
+        PENDING,
+        VOIDED,
+        FAILED,
+        PARTIALLY_REFUNDED,
+        REFUNDED,
+    }
+}

@@ -1,0 +1,16 @@
+using Newtonsoft.Json;
+
+namespace ZallaTix.Sdk.Models
+{
+    public record ClientInformation
+    {
+        [JsonProperty("p")]
+        public string Phone { get; init; }
+
+        [JsonProperty("e")]
+        public string Email { get; init; }
+
+        [JsonProperty("c")]
+        public string Code { get; init; }
+    }
+}
