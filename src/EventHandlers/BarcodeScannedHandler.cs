@@ -39,8 +39,8 @@ public sealed class BarcodeScannedHandler : IEventsHandler, IDisposable
         _logger.Information("[ZallaTixSdk] Iiko barcode scanned: {ScanValue}", arg.ScanValue);
         try
         {
-            return _ypayService.StartSession(arg.Order, arg.ScanValue, arg.OperationService, openNewTransaction: true,
-                withCallbackMessage: true);
+            return _ypayService.StartSession(arg.Order, arg.ScanValue, arg.OperationService, showNotificationBeforeAddPayment: true,
+                tryCheckin: true);
         }
         catch (Exception e)
         {

@@ -5,6 +5,7 @@ using Serilog;
 using ZallaTix.Sdk.Exceptions;
 using ZallaTix.Sdk.Interfaces;
 using ZallaTix.Sdk.Models;
+using ZallaTix.Sdk.Processors;
 
 namespace ZallaTix.Sdk.Extensions;
 

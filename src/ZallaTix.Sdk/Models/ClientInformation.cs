@@ -3,11 +3,8 @@ using System;
 
 namespace ZallaTix.Sdk.Models
 {
-    public class ClientInformation
+    public partial record ClientInformation
     {
-        public string Phone { get; set; }
-        public string Email { get; set; }
-        public string Code { get; set; }
 
 		public Guid OrderId { get; set; }
 

@@ -291,7 +291,7 @@ namespace ZallaTix.Sdk.Processors
             return transaction;
         }
 
-        private YandexTransaction CheckStatus(
+        internal YandexTransaction CheckStatus(
             YandexTransaction transaction,
             PendingRefund pendingRefund)
         {
@@ -310,7 +310,7 @@ namespace ZallaTix.Sdk.Processors
                     throw new NetworkConnectException(statusResponse.Reason);
                 }
 
-                if (statusResponse.Data.Order.PaymentStatus is PaymentStatus.APPROVED or PaymentStatus.COMPLETED)
+                if (statusResponse.Data.Order.PaymentStatus is PaymentStatus.CONFIRMED or PaymentStatus.CAPTURED)
                 {
                     transaction.Status = YandexTransactionStatus.Completed;
                 }
@@ -389,7 +389,7 @@ namespace ZallaTix.Sdk.Processors
                     transaction.ReasonCode = statusResponse.Data.Order.ReasonCode?.ToString() ?? "INVALID_PAYMENT";
                 }
                 
-                if (statusResponse.Data.Order.PaymentStatus is PaymentStatus.APPROVED or PaymentStatus.COMPLETED)
+                if (statusResponse.Data.Order.PaymentStatus is PaymentStatus.CONFIRMED or PaymentStatus.CAPTURED)
                 {
                     _refundStore.Add(pendingRefund);
                 }

@@ -68,6 +68,8 @@ namespace ZallaTix.Sdk.Wpf.ViewModels
             }
         }
 
+        private void CloseView() => (HostScreen as AppRouterScreen)?.View?.Close();
+
         private IObservable<Unit> CloseObservable() => Observable.StartAsync(() => Task.Factory.StartNew(() =>
         {
             this._onError.Invoke(new PaymentActionFailedException("Обработка оплаты Yandex quick pay, была приостановлена", false));

@@ -2,7 +2,7 @@ using Newtonsoft.Json;
 
 namespace ZallaTix.Sdk.Models
 {
-    public record ClientInformation
+    public partial record ClientInformation
     {
         [JsonProperty("p")]
         public string Phone { get; init; }
