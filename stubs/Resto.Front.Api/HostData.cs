@@ -105,7 +105,7 @@ namespace Resto.Front.Api.Host
     public class Order : IOrder
     {
         internal readonly List<PaymentItem> PaymentList = new();
-        internal readonly List<Guid> Customers = new();
+        public readonly List<Guid> Customers = new();
         internal readonly Dictionary<string, string> ExternalData = new();
 
         public Guid Id { get; set; } = Guid.NewGuid();

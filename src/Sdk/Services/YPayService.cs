@@ -594,6 +594,7 @@ namespace ZallaTix.Sdk.Services
             try
             {
                 AddExternalClientInfo(args.clientInfo);
+                result.IsSuccess = true;
             }
             catch (Exception e)
             {
