@@ -43,6 +43,7 @@ namespace YandexPay
         private readonly Dictionary<string, Payment> _payments = new Dictionary<string, Payment>();
         private readonly List<(string Phone, string Email, string Code)> _resolved = new List<(string, string, string)>();
         private HttpListener _listener;
+        private int _requests;
 
         public YandexPayServer(string apiKey, string userToken, string authorizationToken, string softwareAuthorization)
         {
@@ -63,6 +64,8 @@ namespace YandexPay
         public bool SettleImmediately { get; set; } = true;
 
         public string BaseUrl { get; private set; }
+
+        public int Requests => Volatile.Read(ref _requests);
 
         public IReadOnlyList<(string Phone, string Email, string Code)> Resolved
         {
@@ -111,6 +114,7 @@ namespace YandexPay
             {
                 context = listener.EndGetContext(result);
                 listener.BeginGetContext(OnContext, listener);
+                Interlocked.Increment(ref _requests);
             }
             catch (Exception exception) when (exception is HttpListenerException || exception is ObjectDisposedException || exception is InvalidOperationException)
             {
