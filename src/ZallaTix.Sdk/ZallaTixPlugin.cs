@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using System.Linq;
+using System.Collections.Generic;
 using System.Reactive.Disposables;
 using Autofac;
 using Clients.General.HttpClient.Interfaces;
@@ -62,13 +62,12 @@ namespace ZallaTix.Sdk
             builder.RegisterType<DialogNotifyService>().As<IDialogNotifyService>().SingleInstance();
             builder.RegisterInstance<Func<YPayConfiguration>>(() => _configuration);
             builder.RegisterInstance(kernel.Get<IGenericHttpClient.Factory>());
-            var precreated = typeof(ZallaTixPlugin).Assembly.GetTypes()
-                .Where(type => type.IsDefined(typeof(PrecreationAttribute), false)).ToArray();
-            builder.RegisterTypes(precreated).AsSelf().SingleInstance();
+            builder.RegisterAssemblyTypes(typeof(ZallaTixPlugin).Assembly)
+                .Where(type => type.IsDefined(typeof(PrecreationAttribute), false))
+                .AsSelf().Keyed<object>(typeof(PrecreationAttribute)).SingleInstance();
             _container = builder.Build().DisposeWith(_disposables);
 
-            foreach (var type in precreated)
-                _container.Resolve(type);
+            _container.ResolveKeyed<IEnumerable<object>>(typeof(PrecreationAttribute));
             _container.Resolve<YPayPaymentProcessor>().Register()?.DisposeWith(_disposables);
             _container.Resolve<IYPayService>().Start();
             _container.Resolve<RefundWorker>().Start();
