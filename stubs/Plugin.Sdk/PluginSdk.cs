@@ -146,17 +146,13 @@ namespace Plugin.Sdk.Extensions.Operations
         /// <summary>Runs <paramref name="edit"/> in the context of the order open on screen; false when none is open.</summary>
         public static bool TryEditCurrentOrder(this IOperationService operationService, Action<(IOperationService os, IOrder order)> edit)
         {
-            if (operationService is not FrontHostOperations && PluginContext.Notifications is FrontHost host && host.CurrentOrder != null)
-            {
-                edit((host.EditContext, host.CurrentOrder));
-                return true;
-            }
+            // The framework reaches the open order through the host that runs it.
+            if (PluginContext.Notifications is not FrontHost { CurrentOrder: { } order } host)
+                return false;
 
-            return false;
+            edit((host.EditContext, order));
+            return true;
         }
-
-        // The framework can only reach the open order through the host that runs it.
-        private interface FrontHostOperations { }
 
         public static IDisposable RegisterExternalOperation<TIn, TOut>(this IOperationService operationService,
             string serviceName, string operationName, Func<(TIn data, string caller, int attempt, Guid callId), TOut> callback, ILogger logger)
