@@ -88,6 +88,7 @@ namespace ZallaTix.Sdk.Tests
         public void Quick_pay_pays_the_order_and_refunds_it(YPayApiVersion apiVersion)
         {
             using var plugin = new TestPlugin(apiVersion);
+            Assert.Null(plugin.Processor.Register());
             var payload = plugin.Wallet(500m);
             var order = plugin.ScanAndGoToPayment(payload, 120m);
 
