@@ -1,9 +1,4 @@
-using System.Globalization;
-using Clients.General.HttpClient;
-using Clients.General.HttpClient.Interfaces;
-using Newtonsoft.Json;
 using Resto.Front.Api.Host;
-using Serilog;
 using Xunit;
 using YandexPay;
 using ZallaTix.Sdk.Enums;
@@ -16,36 +11,23 @@ namespace ZallaTix.Sdk.Tests
     {
         private const YPayApiVersion V1 = YPayApiVersion.V1, Cr = YPayApiVersion.CashRegister;
 
+        /// <summary>The clients as the plug-in joins them, without the rest of the plug-in in the way.</summary>
         private sealed class Rig : IDisposable
         {
-            private readonly CultureInfo _culture = CultureInfo.CurrentCulture;
-            public readonly YandexPayServer Server = new("key", "user", "auth", "soft");
-            public readonly YPayConfiguration Config;
-            public readonly YPayClientService Service;
-            public readonly Order Order = new() { Items = { new ProductItem { Product = new Named("Coffee"), ResultSum = 150m } } };
+            private readonly TestPlugin _plugin;
 
             public Rig(YPayApiVersion api)
             {
-                CultureInfo.CurrentCulture = new CultureInfo("ru-RU");
-                Server.Start();
-                Config = new YPayConfiguration
-                {
-                    ApiVersion = api, Server = Server.BaseUrl, AuthorizationToken = "auth", SoftwareAuthorization = "soft",
-                    ApiV1 = new ApiV1Configuration { ApiKey = "key", UserToken = "user", Server = Server.BaseUrl }
-                };
-                var logger = new LoggerConfiguration().CreateLogger();
-                IGenericHttpClient.Factory http = options =>
-                    new GenericHttpClient(options, new SerializeService(new JsonConvertOptions { NullValueHandling = NullValueHandling.Ignore }));
-                Func<YPayConfiguration> configuration = () => Config;
-                Service = new YPayClientService(new YPayCashRegisterClient(logger, http, configuration), new YPayV1Client(logger, http, configuration), configuration);
+                _plugin = new TestPlugin(api);
+                Order = _plugin.NewOrder(150m);
             }
 
-            public string Wallet(decimal balance, string loyaltyId = null)
-            {
-                var payload = "YAQR" + Guid.NewGuid().ToString("N");
-                Server.AddWallet(payload, balance, loyaltyId);
-                return payload;
-            }
+            public YandexPayServer Server => _plugin.Server;
+            public YPayConfiguration Config => _plugin.Configuration;
+            public YPayClientService Service => _plugin.Client;
+            public Order Order { get; }
+
+            public string Wallet(decimal balance, string loyaltyId = null) => _plugin.Wallet(balance, loyaltyId);
 
             public (string Id, Response<PaymentResponse> Answer) Pay(string payload, decimal sum, string quickpayId = null)
             {
@@ -55,11 +37,7 @@ namespace ZallaTix.Sdk.Tests
 
             public Models.YandexModels.Order Status(string id) => Service.CheckStatus(id).Data.Order;
 
-            public void Dispose()
-            {
-                Server.Dispose();
-                CultureInfo.CurrentCulture = _culture;
-            }
+            public void Dispose() => _plugin.Dispose();
         }
 
         [Theory, InlineData(V1), InlineData(Cr)]
