@@ -68,9 +68,7 @@ namespace ZallaTix.Sdk.Tests
             var events = new List<(Guid OrderId, string Reason)>();
             using var subscription = RxZallaTixEvents.QuickPayFailedPaymentEvents.Subscribe(e => events.Add((e.OrderId, e.FailedReasonCode)));
             var delivery = (DeliveryOrder)plugin.Host.AddOrder(new DeliveryOrder { Items = { new ProductItem { Product = new Named("Пицца"), ResultSum = 300m } } });
-            var session = plugin.Host.Operations.CreateEditSession();
-            session.AddExternalPaymentItem(300m, false, null, null, plugin.Cash, delivery);
-            plugin.Host.Operations.SubmitChanges(session, plugin.Host.Credentials);
+            plugin.AddPayment(delivery, plugin.Cash, 300m);
             var payload = plugin.Wallet(1000m);
             using var device = new DeviceService(() => plugin.Configuration, plugin.Logger);
             using var handler = new CashierlessPaymentHandler(plugin.Logger, device, plugin.Service, plugin.Host.Operations,

@@ -51,10 +51,8 @@ namespace ZallaTix.Sdk.Tests
         {
             using var plugin = new TestPlugin();
             var order = plugin.NewOrder(250m);
+            plugin.AddPayment(order, plugin.Cash, 100m);
             plugin.Host.OpenOrder(order);
-            var session = plugin.Host.EditContext.CreateEditSession();
-            session.ChangePaymentItemSum(100m, 0, 100m, session.AddExternalPaymentItem(100m, false, null, null, plugin.Cash, order), order);
-            plugin.Host.EditContext.SubmitChanges(session, plugin.Host.Credentials);
             plugin.Host.ScanBarcodeInOrderEdit(plugin.Wallet(500m));
 
             plugin.Host.NavigateToPaymentScreen();
@@ -108,9 +106,7 @@ namespace ZallaTix.Sdk.Tests
         {
             using var plugin = new TestPlugin();
             var order = plugin.NewOrder(80m);
-            var session = plugin.Host.Operations.CreateEditSession();
-            session.AddExternalPaymentItem(80m, false, null, null, plugin.QuickPay, order);
-            plugin.Host.Operations.SubmitChanges(session, plugin.Host.Credentials);
+            plugin.AddPayment(order, plugin.QuickPay, 80m);
             plugin.Dialogs.ScannedCode = plugin.Wallet(100m);
 
             plugin.Pay(order);
@@ -174,9 +170,7 @@ namespace ZallaTix.Sdk.Tests
             // The handler throttles order changes for a second: orders closed within it send only the last one's.
             foreach (var order in new[] { withInformation, withGuest })
             {
-                var session = plugin.Host.Operations.CreateEditSession();
-                session.AddExternalPaymentItem(100m, true, null, null, plugin.Cash, order);
-                plugin.Host.Operations.SubmitChanges(session, plugin.Host.Credentials);
+                plugin.AddPayment(order, plugin.Cash, 100m);
                 plugin.Host.Operations.PayOrder(order, true, plugin.Host.Credentials);
                 var sent = plugin.Server.Resolved.Count + 1;
                 TestPlugin.WaitFor(() => plugin.Server.Resolved.Count == sent);

@@ -96,6 +96,14 @@ namespace ZallaTix.Sdk.Tests
         public Order NewOrder(decimal sum = 100m) =>
             Host.AddOrder(new Order { Items = { new ProductItem { Product = new Named("Борщ"), ResultSum = sum } } });
 
+        /// <summary>The cashier adds a payment item to an order that is not open on screen.</summary>
+        public void AddPayment(Order order, PaymentType type, decimal sum)
+        {
+            var session = Host.Operations.CreateEditSession();
+            session.AddExternalPaymentItem(sum, false, null, null, type, order);
+            Host.Operations.SubmitChanges(session, Host.Credentials);
+        }
+
         /// <summary>The cashier opens the order, scans the guest's code and goes to the payment screen.</summary>
         public Order ScanAndGoToPayment(string payload, decimal sum = 100m)
         {
