@@ -116,7 +116,7 @@ namespace Ninject
                 bindings.Clear();
             }
             foreach (var binding in all)
-                if (binding.Singleton && binding.Created && binding.Instance is IDisposable disposable) disposable.Dispose();
+                if (binding.Singleton && binding.Created && !binding.External && binding.Instance is IDisposable disposable) disposable.Dispose();
         }
     }
 }

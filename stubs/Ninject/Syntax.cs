@@ -57,7 +57,7 @@ namespace Ninject.Syntax
         public IBindingInSyntax<T> ToConstant(T value)
         {
             binding.Make = _ => value;
-            binding.Singleton = true;
+            binding.Singleton = binding.External = true;
             return this;
         }
 
@@ -78,7 +78,7 @@ namespace Ninject.Syntax
     {
         public readonly StandardKernel Kernel;
         public Func<List<(Type Type, object Value)>, object> Make;
-        public bool Singleton, Created;
+        public bool Singleton, Created, External;
         public object Instance;
 
         public Binding(StandardKernel kernel, Type service)
