@@ -208,6 +208,13 @@ namespace YandexPay
 
         private (int, object) HandleV1(string route, HttpListenerRequest request, JObject json)
         {
+            var id = (string) json["client_transaction"] ?? request.QueryString["client_transaction"];
+            var known = _payments.TryGetValue(id ?? string.Empty, out var payment);
+            if (!known && route is "GET operation/result" or "POST operation/return" or "POST operation/cancel")
+            {
+                return V1Fail(404, 507, "Operation not found");
+            }
+
             switch (route)
             {
                 case "POST start_session":
@@ -223,14 +230,13 @@ namespace YandexPay
                 }
                 case "POST operation/create":
                 {
-                    var id = (string) json["client_transaction"];
-                    var cost = json["cost"]?.Type is JTokenType.Float or JTokenType.Integer ? (decimal) json["cost"] : 0m;
+                    var cost = V1Cost(json);
                     if (string.IsNullOrEmpty(id) || cost <= 0)
                     {
                         return V1Fail(400, 500, "client_transaction and a positive cost are required");
                     }
 
-                    if (!_payments.TryGetValue(id, out var payment))
+                    if (!known)
                     {
                         payment = Create(id, (string) json["quickpay_id"], (string) json["cpqr_payload"], cost);
                         if (payment == null)
@@ -242,39 +248,19 @@ namespace YandexPay
                     return (200, new { payment_status = PaymentStatusText(payment) });
                 }
                 case "GET operation/result":
-                {
-                    if (!_payments.TryGetValue(request.QueryString["client_transaction"] ?? string.Empty, out var payment))
-                    {
-                        return V1Fail(404, 507, "Operation not found");
-                    }
-
                     return payment.State switch
                     {
                         State.Pending => (200, (object) new { status = 0 }),
                         State.Captured => (200, new { result = true, status = 1 }),
                         _ => (200, new { result = false, status = 2, reason_code = payment.ReasonCode })
                     };
-                }
                 case "POST operation/return":
                 {
-                    if (!_payments.TryGetValue((string) json["client_transaction"] ?? string.Empty, out var payment))
-                    {
-                        return V1Fail(404, 507, "Operation not found");
-                    }
-
-                    var cost = json["cost"]?.Type is JTokenType.Float or JTokenType.Integer ? (decimal) json["cost"] : 0m;
-                    var error = Refund(payment, (string) json["refundId"], cost);
+                    var error = Refund(payment, (string) json["refundId"], V1Cost(json));
                     return error == null ? (200, new { code = 200 }) : V1Fail(400, 500, $"{error}: {CrStatus(payment)}, rest {Money(payment.Amount - payment.Refunded)}");
                 }
                 case "POST operation/cancel":
-                {
-                    if (!_payments.TryGetValue((string) json["client_transaction"] ?? string.Empty, out var payment))
-                    {
-                        return V1Fail(404, 507, "Operation not found");
-                    }
-
                     return Void(payment) ? (200, new { code = 200 }) : V1Fail(400, 500, "Operation is already settled");
-                }
                 default:
                     return V1Fail(404, 500, "Unknown method " + route);
             }
@@ -448,6 +434,9 @@ namespace YandexPay
             State.Voided => "VOIDED",
             _ => payment.Refunded == 0 ? "CAPTURED" : payment.Refunded < payment.Amount ? "PARTIALLY_REFUNDED" : "REFUNDED"
         };
+
+        private static decimal V1Cost(JObject json) =>
+            json["cost"]?.Type is JTokenType.Float or JTokenType.Integer ? (decimal) json["cost"] : 0m;
 
         private static string Money(decimal amount) => amount.ToString("0.00", CultureInfo.InvariantCulture);
 
