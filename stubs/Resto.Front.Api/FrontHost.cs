@@ -274,9 +274,10 @@ namespace Resto.Front.Api.Host
 
             public void AddOrderExternalData(string key, string value, IOrder order, ICredentials credentials)
             {
+                var target = _host.Get(order);
                 lock (_host._sync)
-                    _host.Get(order).ExternalData[key] = value;
-                _host._orderChanged.OnNext(new EntityChangedEventArgs<IOrder>(_host.Get(order)));
+                    target.ExternalData[key] = value;
+                _host._orderChanged.OnNext(new EntityChangedEventArgs<IOrder>(target));
             }
 
             public void DeleteOrderExternalData(string key, IOrder order, ICredentials credentials)
