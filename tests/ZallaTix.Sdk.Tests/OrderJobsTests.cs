@@ -167,15 +167,14 @@ namespace ZallaTix.Sdk.Tests
             var withGuest = plugin.NewOrder();
             withGuest.Customers.Add(plugin.Guest.Id);
 
-            // The handler throttles order changes for a second: orders closed within it send only the last one's.
+            // Both orders close within the handler's one-second throttle: each still sends its own contacts.
             foreach (var order in new[] { withInformation, withGuest })
             {
                 plugin.AddPayment(order, plugin.Cash, 100m);
                 plugin.Host.Operations.PayOrder(order, true, plugin.Host.Credentials);
-                var sent = plugin.Server.Resolved.Count + 1;
-                TestPlugin.WaitFor(() => plugin.Server.Resolved.Count == sent);
             }
 
+            TestPlugin.WaitFor(() => plugin.Server.Resolved.Count == 2);
             Thread.Sleep(2500);
             Assert.Equal(new[] { ("+79001112233", "a@example.com", "42"), (TestPlugin.Phone, "guest@example.com", (string)null) },
                 plugin.Server.Resolved.OrderBy(r => r.Email).ToArray());
@@ -190,10 +189,16 @@ namespace ZallaTix.Sdk.Tests
             ResultExternalCommand Call(string operation, object argument) => JsonConvert.DeserializeObject<ResultExternalCommand>(
                 plugin.Host.Operations.CallExternalOperation(YPayService.ServiceName, operation, JsonConvert.SerializeObject(argument), "Kiosk"));
 
+            Assert.False(Call(YPayService.AddTokenOperationName, new YPayData { OrderId = order.Id, CpqrPayload = "4600000000000" }).IsSuccess);
             Assert.True(Call(YPayService.AddTokenOperationName, data).IsSuccess);
             Assert.Equal(data.CpqrPayload, plugin.Service.GetToken(order, plugin.Host.Operations));
             Assert.True(plugin.Service.AddYPaymentItem(order, plugin.Host.Operations, null));
 
+            // While the cashier edits the order, its payment item can't be deleted from outside: the caller is told so.
+            plugin.Host.OpenOrder(order);
+            Assert.False(Call(YPayService.RemoveTokenOperationName, data).IsSuccess);
+            Assert.Single(order.Payments);
+            plugin.Host.CloseOrderEdit();
             Assert.True(Call(YPayService.RemoveTokenOperationName, data).IsSuccess);
             Assert.Null(plugin.Service.GetToken(order, plugin.Host.Operations));
             Assert.Empty(order.Payments);

@@ -123,7 +123,7 @@ namespace ZallaTix.Sdk.Services
 
         public bool StartSession(YPayData data, IOperationService operationService, bool tryCheckin = false)
         {
-            if (data is not null && !data.CpqrPayload.StartsWith("YAQR"))
+            if (data is not null && data.CpqrPayload?.StartsWith("YAQR") != true)
             {
                 _logger.WithoutSentry()
                     .Warning("Неверный формат cpqr: {cpqr}. Сессия оплаты не будет открыта.", data?.CpqrPayload);
@@ -275,7 +275,7 @@ namespace ZallaTix.Sdk.Services
             return client;
         }
 
-        public void RemoveYToken(IOrder order, bool removePaymentItem, IOperationService operationService)
+        public bool RemoveYToken(IOrder order, bool removePaymentItem, IOperationService operationService)
         {
             try
             {
@@ -284,22 +284,24 @@ namespace ZallaTix.Sdk.Services
                 if (removePaymentItem)
                 {
                     var paymentTypeId = GetPaymentId(operationService);
-                    if (paymentTypeId is not null) RemoveYandexQuicPayment(paymentTypeId.Value, order, operationService);
+                    if (paymentTypeId is not null && !RemoveYandexQuicPayment(paymentTypeId.Value, order, operationService)) return false;
                 }
 
                 _logger.Information($"Remove {nameof(YPayData)} for order {order.Number}.");
+                return true;
             }
             catch (Exception e)
             {
                 _logger.WithoutSentry().Error(e, $"Error while removing {nameof(YPayData)} for order {{orderNum}}",
                     order.Number);
+                return false;
             }
         }
 
-        public void RemoveYToken(Guid orderId, bool removePaymentItem, IOperationService operationService)
+        public bool RemoveYToken(Guid orderId, bool removePaymentItem, IOperationService operationService)
         {
             var order = this._operationService.TryGetOrderById(orderId);
-            RemoveYToken(order, removePaymentItem, operationService);
+            return RemoveYToken(order, removePaymentItem, operationService);
         }
 
         private bool RemoveYandexQuicPayment(Guid paymentId, IOrder order, IOperationService operationService)
@@ -612,9 +614,7 @@ namespace ZallaTix.Sdk.Services
             try
             {
                 _logger.Information("[{method}] Get YPayData: {@data}", nameof(RemoveTokenCallback), args.data);
-                RemoveYToken(args.data.OrderId, true, this._operationService);
-
-                result.IsSuccess = true;
+                result.IsSuccess = RemoveYToken(args.data.OrderId, true, this._operationService);
             }
             catch (Exception e)
             {
@@ -632,9 +632,7 @@ namespace ZallaTix.Sdk.Services
             try
             {
                 _logger.Information("[{method}] Get YPayData: {@data}", nameof(AddTokenCallback), args.data);
-                StartSession(args.data, _operationService);
-
-                result.IsSuccess = true;
+                result.IsSuccess = StartSession(args.data, _operationService);
             }
             catch (Exception e)
             {

@@ -143,7 +143,7 @@ namespace ZallaTix.Sdk.EventHandlers
                     return null;
 
                 var qr = scan.GetObjectFromJson<CashierlessQr>();
-                if (qr?.OrderId == null)
+                if (qr == null || qr.OrderId == Guid.Empty)
                     return null;
 
                 if (string.IsNullOrWhiteSpace(qr?.CpqrPayload))

@@ -37,7 +37,8 @@ namespace ZallaTix.Sdk.EventHandlers
             _externalDataService = externalDataService;
             
             notificationService.OrderChanged.WhereNotNull()
-                               .Throttle(1.Seconds())
+                               .GroupBy(q => q.Entity.Id)
+                               .SelectMany(order => order.Throttle(1.Seconds()))
                                .Where(q => q.Entity.Status.Equals(OrderStatus.Closed))
                                .Subscribe(OrderChangeHandle)
                                .DisposeWith(_disposables);

@@ -12,9 +12,9 @@ namespace ZallaTix.Sdk.Interfaces
 
         string GetToken(IOrder order, IOperationService operationService);
 
-        void RemoveYToken(IOrder order, bool removePaymentItem, IOperationService operationService);
+        bool RemoveYToken(IOrder order, bool removePaymentItem, IOperationService operationService);
 
-        void RemoveYToken(Guid orderId, bool removePaymentItem, IOperationService operationService);
+        bool RemoveYToken(Guid orderId, bool removePaymentItem, IOperationService operationService);
 
         bool AddYPaymentItem(IOrder order, IOperationService operationService, IViewManager viewManager);
 

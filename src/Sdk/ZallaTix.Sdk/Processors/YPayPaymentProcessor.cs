@@ -533,7 +533,9 @@ namespace ZallaTix.Sdk.Processors
             catch (Exception exception)
             {
                 _logger.Error(exception, "Run ReturnPayment is failed");
-                throw new PaymentActionFailedException($"Ошибка при оплате {paymentType?.Name ?? "Yandex quick pay"}", false);
+                throw new PaymentActionFailedException(exception is PaymentActionFailedException or YandexQuickPaymentException
+                    ? exception.Message
+                    : $"Ошибка при оплате {paymentType?.Name ?? "Yandex quick pay"}", false);
             }
         }
 
