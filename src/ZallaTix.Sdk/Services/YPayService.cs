@@ -356,7 +356,7 @@ namespace ZallaTix.Sdk.Services
             }
         }
 
-        private decimal GetZallaTixmentSum(IOrder order, Guid paymentId)
+        private decimal GetYandexPaymentSum(IOrder order, Guid paymentId)
         {
             return order.Payments.Where(q => q.Type.Id.Equals(paymentId)).Sum(q => q.Sum);
         }
@@ -433,10 +433,10 @@ namespace ZallaTix.Sdk.Services
                 }
 
                 paymentType = operationService.GetPaymentTypeById(paymentTypeId.Value);
-                if (GetZallaTixmentSum(order, paymentType.Id) > decimal.Zero)
+                if (GetYandexPaymentSum(order, paymentType.Id) > decimal.Zero)
                 {
                     _logger.Information("[{method}] YaPay payment already in order, deleting before re-add. Type={PaymentName}:{PaymentId}, Sum={Sum}",
-                        nameof(AddYPaymentItem), paymentType.Name, paymentType.Id, GetZallaTixmentSum(order, paymentType.Id));
+                        nameof(AddYPaymentItem), paymentType.Name, paymentType.Id, GetYandexPaymentSum(order, paymentType.Id));
                     if (!RemoveYandexQuicPayment(paymentType.Id, order, operationService))
                     {
                         _logger.Warning("[{method}] Exit: failed to remove existing YaPay payment", nameof(AddYPaymentItem));
@@ -492,10 +492,10 @@ namespace ZallaTix.Sdk.Services
 
                 var paymentTypeId = GetPaymentId(operationService);
                 paymentType = operationService.GetPaymentTypeById(paymentTypeId.Value);
-                if (GetZallaTixmentSum(order, paymentType.Id) > decimal.Zero)
+                if (GetYandexPaymentSum(order, paymentType.Id) > decimal.Zero)
                 {
                     _logger.Information("[{method}] YaPay payment already in order, deleting before re-add. Type={PaymentName}:{PaymentId}, Sum={Sum}",
-                        nameof(AddYPaymentItem), paymentType.Name, paymentType.Id, GetZallaTixmentSum(order, paymentType.Id));
+                        nameof(AddYPaymentItem), paymentType.Name, paymentType.Id, GetYandexPaymentSum(order, paymentType.Id));
                     if (!RemoveYandexQuicPayment(paymentType.Id, order, operationService))
                     {
                         _logger.Warning("[{method}] Exit: failed to remove existing YaPay payment", nameof(AddYPaymentItem));
