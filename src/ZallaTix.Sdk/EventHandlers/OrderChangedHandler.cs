@@ -15,6 +15,7 @@ using Serilog;
 using ZallaTix.Sdk.Extensions;
 using ZallaTix.Sdk.Interfaces;
 using ZallaTix.Sdk.Models;
+using ZallaTix.Sdk.Services;
 
 namespace ZallaTix.Sdk.EventHandlers
 {
@@ -47,7 +48,7 @@ namespace ZallaTix.Sdk.EventHandlers
         private void OrderChangeHandle(EntityChangedEventArgs<IOrder> args)
         {
             if (!string.IsNullOrWhiteSpace(
-                    _externalDataService.TryGetOrderExternalData("sdk.IsSendClientInformation", args.Entity)))
+                    _externalDataService.TryGetOrderExternalData(YPayService.IsSendClientInformationKey, args.Entity)))
                 return;
 
             if (SendExtClient(args.Entity))
@@ -60,7 +61,7 @@ namespace ZallaTix.Sdk.EventHandlers
         {
             try
             {
-                var data = _externalDataService.TryGetOrderExternalData("sdk.ClientInformation", order);
+                var data = _externalDataService.TryGetOrderExternalData(YPayService.ClientInformationKey, order);
 
                 if (string.IsNullOrWhiteSpace(data))
                     return false;
@@ -69,7 +70,7 @@ namespace ZallaTix.Sdk.EventHandlers
 
                 _yPayClient.SendClientInfo(info.Phone, info.Email, info.Code).ConfigureAwait(false).GetAwaiter().GetResult();
 
-                _externalDataService.SetOrderExternalData("sdk.IsSendClientInformation", true.ToString(), order);
+                _externalDataService.SetOrderExternalData(YPayService.IsSendClientInformationKey, true.ToString(), order);
 
                 return true;
             }
@@ -105,7 +106,7 @@ namespace ZallaTix.Sdk.EventHandlers
                 }
             }
             
-            _externalDataService.SetOrderExternalData("sdk.IsSendClientInformation", true.ToString(), order);
+            _externalDataService.SetOrderExternalData(YPayService.IsSendClientInformationKey, true.ToString(), order);
             
             return true;
         }

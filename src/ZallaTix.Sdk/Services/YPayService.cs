@@ -23,6 +23,7 @@ using ZallaTix.Sdk.Exceptions;
 using ZallaTix.Sdk.Extensions;
 using ZallaTix.Sdk.Interfaces;
 using ZallaTix.Sdk.Models;
+using ZallaTix.Sdk.Processors;
 using ILogger = Serilog.ILogger;
 
 namespace ZallaTix.Sdk.Services
@@ -374,7 +375,7 @@ namespace ZallaTix.Sdk.Services
                     if (paymentTypes.Any())
                     {
                         paymentType = paymentTypes.FirstOrDefault(q =>
-                            operationService.GetPaymentSystemKey(q) == "ZallaTix_QuickPayment");
+                            operationService.GetPaymentSystemKey(q) == YPayPaymentProcessor.Key);
                     }
 
                     entry.AbsoluteExpirationRelativeToNow = paymentType is null ? (1).Seconds() : (1).Days();
@@ -488,7 +489,7 @@ namespace ZallaTix.Sdk.Services
             catch (CancellationOperationException e)
             {
                 _logger.WithoutSentry().Information("[{method}] Exit: user cancelled. Payment={Payment}, Message={Message}",
-                    nameof(AddYPaymentItem), "ZallaTix_QuickPayment", e.Message);
+                    nameof(AddYPaymentItem), YPayPaymentProcessor.Key, e.Message);
 
                 var paymentTypeId = GetPaymentId(operationService);
                 paymentType = operationService.GetPaymentTypeById(paymentTypeId.Value);
@@ -507,7 +508,7 @@ namespace ZallaTix.Sdk.Services
             catch (ConstraintViolationException exc)
             {
                 _logger.WithoutSentry().Error(exc, "[{method}] Exit: ConstraintViolation while adding {Payment}",
-                    nameof(AddYPaymentItem), "ZallaTix_QuickPayment");
+                    nameof(AddYPaymentItem), YPayPaymentProcessor.Key);
                 return false;
             }
             catch (ArgumentNullException e)
@@ -518,11 +519,11 @@ namespace ZallaTix.Sdk.Services
             catch (Exception ex)
             {
                 viewManager?.ShowOkPopup("Добавление оплаты ZallaTix",
-                    "При добавлении " + (paymentType?.Name ?? "ZallaTix_QuickPayment") + " произошла ошибка:\r\n" +
+                    "При добавлении " + (paymentType?.Name ?? YPayPaymentProcessor.Key) + " произошла ошибка:\r\n" +
                     ex.Message);
 
                 _logger.WithoutSentry().Error(ex, "[{method}] Exit: unexpected error while adding {Payment}",
-                    nameof(AddYPaymentItem), "ZallaTix_QuickPayment");
+                    nameof(AddYPaymentItem), YPayPaymentProcessor.Key);
                 return false;
             }
         }
