@@ -192,8 +192,7 @@ namespace ZallaTix.Sdk.Processors
                     
                     if (token != null)
                     {
-                        var id = Guid.NewGuid();
-                        var quickpayId = id.ToString();
+                        var quickpayId = Guid.NewGuid().ToString();
                         order.SetQuickPayId(quickpayId, _externalDataService);
                         transaction.QuickpayId = quickpayId;
 
@@ -220,7 +219,7 @@ namespace ZallaTix.Sdk.Processors
 
                 transaction.PendingRefund = _yPayClient.CreatePendingRefund(transaction.TransactionId, transaction.Sum, order);
                 
-                var response = RetryPolicyExtension.GetNetworkPipeline($"{nameof(CreatePaymentTransaction)}", 5, _logger)
+                var response = RetryPolicyExtension.GetNetworkPipeline(nameof(CreatePaymentTransaction), 5, _logger)
                     .Execute(() => _yPayClient.Pay(
                         transaction.TransactionId,
                         transaction.QuickpayId,
@@ -366,7 +365,7 @@ namespace ZallaTix.Sdk.Processors
         {
             try
             {
-                RetryPolicyExtension.GetNetworkPipeline($"{nameof(Rollback)}", 3, _logger)
+                RetryPolicyExtension.GetNetworkPipeline(nameof(Rollback), 3, _logger)
                     .Execute(() => _yPayClient.Rollback(
                         transaction.TransactionId,
                         default) ?? throw new NetworkConnectException(

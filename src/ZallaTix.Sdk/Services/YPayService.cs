@@ -461,7 +461,7 @@ namespace ZallaTix.Sdk.Services
                     order = operationService.GetOrderById(order.Id);
                     remainder = order.ResultSum - order.Payments.Sum(s => s.Sum);
                     _logger.Information("[{method}] Before SubmitChanges: ResultSum={ResultSum}, PaymentsSum={PaymentsSum}, Remainder={Remainder}",
-                        nameof(AddYPaymentItem), (object)order.ResultSum, (object)order.Payments.Sum(s => s.Sum), (object)remainder);
+                        nameof(AddYPaymentItem), order.ResultSum, order.Payments.Sum(s => s.Sum), remainder);
                     if (remainder <= decimal.Zero)
                     {
                         _logger.Information("[{method}] Skip SubmitChanges: remainder {Remainder} <= 0", nameof(AddYPaymentItem), remainder);
