@@ -409,5 +409,6 @@ namespace ZallaTix.Sdk.Services;
         {
             return $"{orderId}_{transactionId}";
         }
+
+        #endregion
     }
-#endregion
